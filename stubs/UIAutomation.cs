@@ -149,9 +149,10 @@ namespace System.Windows.Automation
             foreach (string line in File.ReadAllLines(path))
             {
                 if (line.Trim().Length == 0 || line.StartsWith("#")) continue;
-                string[] fields = line.TrimStart(' ').Split('\t');
+                string text = line.TrimStart(' ');
+                string[] fields = text.Split('\t');
                 if (fields[0] == "window") { hwnd = long.Parse(fields[1]); place = 0; open.Clear(); continue; }
-                int depth = line.Length - line.TrimStart(' ').Length;
+                int depth = line.Length - text.Length;
                 AutomationElement element = new AutomationElement(fields, hwnd, place++);
                 if (depth == 0) result[hwnd] = element;
                 else { element.parent = open[depth - 1]; element.parent.children.Add(element); }
