@@ -297,11 +297,11 @@ class VideoProbe
             }
         }
         catch (Exception ex) { reason = ex.GetType().Name; }
-        // The accessibility pass runs when UI Automation found no video or no title, and appends
-        // to any videos already found.
+        // The accessibility pass runs when UI Automation found no video or no title; its videos are
+        // kept only when UI Automation found none, as both passes see the same media.
         if (videos.Count == 0 || String.IsNullOrEmpty(title))
         {
-            try { BrowserVideos(hwnd, videos, ref title); }
+            try { BrowserVideos(hwnd, videos.Count == 0 ? videos : new List<object>(), ref title); }
             catch { }
         }
         // The appId is looked up even after a failure, using the pid read before the window
