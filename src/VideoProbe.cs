@@ -114,9 +114,9 @@ class VideoProbe
                     AccessibleService service = node as AccessibleService;
                     if (service != null)
                     {
-                        Guid serviceId = new Guid("E89F726E-C4F4-4C19-BB19-B647D7FA8478");
-                        IntPtr attributes;
-                        if (service.QueryService(ref iid, ref serviceId, out attributes) >= 0 && attributes != IntPtr.Zero)
+                        Guid accessible2Iid = new Guid("E89F726E-C4F4-4C19-BB19-B647D7FA8478");
+                        IntPtr accessible2;
+                        if (service.QueryService(ref iid, ref accessible2Iid, out accessible2) >= 0 && accessible2 != IntPtr.Zero)
                         {
                             try
                             {
@@ -124,11 +124,11 @@ class VideoProbe
                                 // service is declared; slot 45 and slot 41 are taken as fixed
                                 // offsets, so any change to the interface layout breaks both
                                 // delegate calls.
-                                IntPtr vtable = Marshal.ReadIntPtr(attributes);
+                                IntPtr vtable = Marshal.ReadIntPtr(accessible2);
                                 AttributesCall get = (AttributesCall)Marshal.GetDelegateForFunctionPointer(
                                     Marshal.ReadIntPtr(vtable, 45 * IntPtr.Size), typeof(AttributesCall));
                                 IntPtr value;
-                                if (get(attributes, out value) >= 0 && value != IntPtr.Zero)
+                                if (get(accessible2, out value) >= 0 && value != IntPtr.Zero)
                                 {
                                     string text;
                                     try { text = Marshal.PtrToStringBSTR(value); }
@@ -149,7 +149,7 @@ class VideoProbe
                                             // The unique id is the only runtimeId for
                                             // accessibility results, so it is a one-element array,
                                             // unlike the UI Automation runtime ids.
-                                            int uniqueId; unique(attributes, out uniqueId);
+                                            int uniqueId; unique(accessible2, out uniqueId);
                                             videos.Add(new { type = "video", name = node.get_accName(0) ?? "", runtimeId = new[] { uniqueId },
                                                              x = x, y = y, width = width, height = height });
                                             // Returning here also skips pushing this node's
@@ -160,7 +160,7 @@ class VideoProbe
                                     }
                                 }
                             }
-                            finally { Marshal.Release(attributes); }
+                            finally { Marshal.Release(accessible2); }
                         }
                     }
                 }
