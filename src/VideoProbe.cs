@@ -85,7 +85,7 @@ class VideoProbe
     // UI Automation.  Their renderer accessibility tree still exposes actual
     // media objects through IAccessible's "tag:video" alias.  Invisible and
     // offscreen nodes are skipped together with their subtrees.
-    static void BrowserVideos(IntPtr hwnd, List<object> videos, ref string document)
+    static void BrowserVideos(IntPtr hwnd, List<object> videos, ref string title)
     {
         Guid iid = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
         IAccessible root;
@@ -107,8 +107,8 @@ class VideoProbe
                 int role = Convert.ToInt32(node.get_accRole(0));
                 // Only the first document name seen is kept; a title already set by UI Automation
                 // is never overwritten.
-                if (role == 15 && String.IsNullOrEmpty(document))
-                    document = node.get_accName(0) ?? "";
+                if (role == 15 && String.IsNullOrEmpty(title))
+                    title = node.get_accName(0) ?? "";
                 if (role == 20)
                 {
                     AccessibleService service = node as AccessibleService;
