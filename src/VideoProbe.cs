@@ -245,9 +245,9 @@ class VideoProbe
                 {
                     foreach (AutomationElement node in root.FindAll(TreeScope.Descendants, Condition.TrueCondition))
                     {
-                        AutomationElement.AutomationElementInformation c = node.Cached;
-                        candidates.Add(new { control = c.ControlType.ProgrammaticName, localized = c.LocalizedControlType,
-                                             name = c.Name, offscreen = c.IsOffscreen, rect = c.BoundingRectangle.ToString() });
+                        AutomationElement.AutomationElementInformation cached = node.Cached;
+                        candidates.Add(new { control = cached.ControlType.ProgrammaticName, localized = cached.LocalizedControlType,
+                                             name = cached.Name, offscreen = cached.IsOffscreen, rect = cached.BoundingRectangle.ToString() });
                         // Diagnostics keep at most 70 elements so the JSON stays small.
                         if (candidates.Count >= 70) break;
                     }
